@@ -49,7 +49,7 @@ public sealed record UpdatePlan(List<ManifestFile> Download, List<string> Delete
     public List<string> Delete { get; } = Delete;
 
     public bool IsEmpty => Download.Count == 0 && Delete.Count == 0;
-    public long DownloadBytes => Download.Sum(f => f.Size);
+    public long DownloadBytes => Download.DistinctBy(f => f.Sha256).Sum(f => f.Size);
 
     /// <param name="localSize">Size of the on-disk file at a relative path, or null if absent.</param>
     public static UpdatePlan Make(Manifest remote, Manifest? installed, Func<string, long?> localSize)

@@ -11,7 +11,7 @@ namespace WarTd.Launcher;
 
 public static class Program
 {
-    public static readonly Uri BaseUrl = new("http://203.0.113.10/war-td/");
+    public static readonly Uri BaseUrl = new(Environment.GetEnvironmentVariable("STANDTO_BASE_URL") ?? "http://203.0.113.10/war-td/");
 
     public static async Task<int> Main(string[] args)
     {
@@ -147,5 +147,12 @@ public static class Program
 
     static void Osa(string script, bool wait = false)
     {
+        // Where osascript can't be started (Windows, Linux), the heads-up is simply not shown.
+        try
+        {
+            using var osa = Process.Start(new ProcessStartInfo("osascript") { ArgumentList = { "-e", script } });
+            if (wait) osa.WaitForExit();
+        }
+        catch (System.ComponentModel.Win32Exception) { }
     }
 }
