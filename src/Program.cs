@@ -97,9 +97,9 @@ public static class Program
                         // game files would cause.
                         if (err is IOException or UnauthorizedAccessException)
                             Say("If the game is open, close it and start the launcher again.");
-                        // The record is re-read rather than reused, because ApplyAsync rewrites
-                        // installed.json only near its end. Whatever the failure point, this
-                        // reflects what is actually on disk.
+                        // The record is re-read rather than reused, because ApplyAsync drops
+                        // installed.json before it puts files in place and rewrites it only near
+                        // its end. Whatever the failure point, this reflects what is actually on disk.
                         installed = updater.Installed();
                         if (installed is null)
                             return Done("Stand To could not be installed. Check the connection and try again.");

@@ -65,4 +65,16 @@ public class ApplyTests : IDisposable
             () => UpdateAsync([.. build.Files, new ManifestFile("data/missing.txt", new string('0', 64), 1)]));
         Assert.Equal(before, Snapshot());
     }
+
+    [Fact]
+    public async Task LockedGameFile_LeavesNoRecordToStartTheMixedFilesAs()
+    {
+        await server.InstallAsync(data, build);
+        var changed = new ManifestFile("", Convert.ToHexStringLower(SHA256.HashData("new"u8)), 3);
+        server.Override["files/" + changed.Sha256] = "new"u8.ToArray();
+        using (File.Open(Path.Combine(data, "game", "data", "readme.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            await Assert.ThrowsAsync<IOException>(() => UpdateAsync(
+                build.Files.Select(f => f.Path.StartsWith("data/") ? changed with { Path = f.Path } : f).ToList()));
+        Assert.Null(server.Updater(data).Installed());
+    }
 }
